@@ -406,7 +406,7 @@ namespace Beltaro.NFe.MIDe.Controller
             }
         }
 
-        public GlobalResponse Autorizacao( Nota oNota)
+        public GlobalResponse Autorizacao(Model.Request.Nota oNota)
         {
 
             // Authorisation is the only operation sent compressed/urlencoded, and only when the
