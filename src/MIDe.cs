@@ -23,8 +23,8 @@ namespace Beltaro.NFe.MIDe
 
 
         /// <summary>
-        /// Created in the constructor and reused by every call on this instance, so its Erro,
-        /// Retorno and json fields carry over from one operation to the next.
+        /// Created in the constructor and reused by every call on this instance, so its Retorno
+        /// and json fields carry over from one operation to the next; each operation clears Erro.
         /// </summary>
         private MIDe_Controller _oMIDe_Controller;
         private bool _bGenerateFile;

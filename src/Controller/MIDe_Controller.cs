@@ -57,8 +57,9 @@ namespace Beltaro.NFe.MIDe.Controller
         {
             GlobalResponse oRetorno = new GlobalResponse();
             // Starts true so that, with UsaClient set, no sign-in is attempted and the request
-            // goes straight out. Erro is cleared only inside Autenticar, so with UsaClient it
-            // keeps whatever the previous call left.
+            // goes straight out. Erro is cleared here, so no operation inherits the previous
+            // call's error.
+            Erro = false;
             Boolean bAutenticado = true;
             if (!oParametros.UsaClient)
             {
@@ -211,11 +212,10 @@ namespace Beltaro.NFe.MIDe.Controller
                                             if (child.Name == "nSeqEvento")
                                                 oRetorno.nSeqEvento = Convert.ToInt16("0" + child.InnerText.ToString().Trim());
 
-                                            // xEvento, CNPJDest and CPFDest all write CNPJCPFDest.
-                                            // The last of them in document order is the one that
-                                            // remains.
+                                            // CNPJDest and CPFDest both write CNPJCPFDest. The last
+                                            // of them in document order is the one that remains.
                                             if (child.Name == "xEvento")
-                                                oRetorno.CNPJCPFDest = child.InnerText.ToString();
+                                                oRetorno.xEvento = child.InnerText.ToString();
                                             if (child.Name == "CNPJDest")
                                                 oRetorno.CNPJCPFDest = child.InnerText.ToString();
                                             if (child.Name == "CPFDest")
@@ -503,6 +503,7 @@ namespace Beltaro.NFe.MIDe.Controller
         {
             ManifestoConsultaResponse oRetorno = new ManifestoConsultaResponse();
             oRetorno.Retorno_Descompactado = "";
+            Erro = false;
             Boolean bAutenticado = true;
             if (!oParametros.UsaClient)
             {
@@ -647,6 +648,7 @@ namespace Beltaro.NFe.MIDe.Controller
         public CadastroResponse ConsultaCadastro(ConsultaCadastro oCCadastro)
         {
             CadastroResponse oRetorno = new CadastroResponse();
+            Erro = false;
             Boolean bAutenticado = true;
             if (!oParametros.UsaClient)
             {
@@ -698,11 +700,12 @@ namespace Beltaro.NFe.MIDe.Controller
 
         /// <summary>
         /// Does not sign in first. It relies on whatever session values oParametros already holds,
-        /// and Erro is not reset before the call.
+        /// and Erro is cleared before the call.
         /// </summary>
         public UltimaNotaResponse UltimaNota(String cNPJ, String serie)
         {
             UltimaNotaResponse oRetorno = new UltimaNotaResponse();
+            Erro = false;
             Http_Controller oHttp = new Http_Controller();
             try
             {
