@@ -16,6 +16,9 @@ namespace Beltaro.NFe.MIDe.Controller
     [System.Runtime.InteropServices.ComVisible(false)]
     public class Http_Controller
     {
+        // Membros nulos ficam fora do JSON (Nota_Repository deixa sem valor os totais zerados)
+        private static readonly JsonSerializerSettings oJson = new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore };
+
         public String sError { get; set; }
         public String jsonRequest { get; set; }
         public String jsonResponse { get; set; }
@@ -25,7 +28,7 @@ namespace Beltaro.NFe.MIDe.Controller
         /// </summary>
         public String SendMessage(Parametros oParametros, String pUrl, object pObjeto, String pMetodo)
         {
-            jsonRequest = pObjeto == null ? String.Empty : JsonConvert.SerializeObject(pObjeto, new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore });
+            jsonRequest = pObjeto == null ? String.Empty : JsonConvert.SerializeObject(pObjeto, oJson);
             HttpContent vConteudo = pMetodo == "GET" ? null : new StringContent(jsonRequest, Encoding.UTF8, "application/json");
             return Enviar(oParametros, pUrl, pMetodo, vConteudo);
         }
@@ -35,7 +38,7 @@ namespace Beltaro.NFe.MIDe.Controller
         /// </summary>
         public String SendMessageurlencoded(Parametros oParametros, String pUrl, object pObjeto, String pMetodo)
         {
-            jsonRequest = JsonConvert.SerializeObject(pObjeto, new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore });
+            jsonRequest = JsonConvert.SerializeObject(pObjeto, oJson);
             HttpContent vConteudo = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("jsonCompactado", new Util().Compacta(jsonRequest)) });
             return Enviar(oParametros, pUrl, pMetodo, vConteudo);
         }
