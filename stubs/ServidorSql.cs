@@ -5,12 +5,15 @@
 // It does not run SQL. For each statement it takes:
 //  - the table: the first of the file's tables named after FROM or JOIN, the outer query's before a
 //    subquery's (brackets and a dbo. prefix dropped, case ignored); none gives "Invalid object name";
-//  - the rows: those meeting the statement's conditions [alias.]COLUMN = @PARAM, COLUMN = 'literal'
-//    (CASE expressions are not conditions) and a table function's arguments FN(@A, @B) against the
-//    columns A and B; a table's columns are all those its rows hold, a row without one holds NULL;
+//  - the rows: those meeting the statement's conditions COLUMN = @PARAM, COLUMN = 'literal', bare or
+//    qualified by the table's name or alias (CASE expressions and OR are not conditions, another
+//    alias's do not filter it) and a table function's arguments FN(@A, @B) against the columns A and
+//    B; a table's columns are all those its rows hold, a row without one holds NULL, which no
+//    condition meets;
 //  - the columns: the table's columns whose names appear in the statement, in order of first
 //    appearance, so reading a column the statement does not produce fails as on the server.
-// A JSON string goes back as nvarchar, a number as decimal with its own scale, true/false as bit.
+// A JSON string goes back as nvarchar, a number as decimal with its own scale, true/false as bit; a
+// column the statement wraps in RTRIM or LTRIM goes back as nvarchar, a bit as '1'/'0'.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -203,34 +206,34 @@ namespace Beltaro.NFe.MIDe.Stubs
         private (List<(string, byte, byte)>, List<Dictionary<string, JsonNode>>) Consultar(string pSql, Dictionary<string, string> pParametros)
         {
             // A tabela: a primeira do arquivo citada depois de FROM ou JOIN, a consulta externa antes da subconsulta
-            var vTabela = Regex.Matches(pSql, @"\b(?:FROM|JOIN)\s+(?:\[?\w+\]?\.)?\[?(\w+)\]?(?:\s*\(([^()]*)\))?", RegexOptions.IgnoreCase)
+            var vTabela = Regex.Matches(pSql, @"\b(?:FROM|JOIN)\s+(?:\[?\w+\]?\.)?\[?(\w+)\]?(?:\s*\(([^()]*)\))?(?:\s+(?:AS\s+)?(\w+))?", RegexOptions.IgnoreCase)
                 .Where(m => oTabelas.ContainsKey(m.Groups[1].Value))
                 .OrderBy(m => pSql[..m.Index].Count(c => c == '(') - pSql[..m.Index].Count(c => c == ')')).ThenBy(m => m.Index)
                 .FirstOrDefault() ?? throw new InvalidOperationException("Invalid object name in: " + pSql);
             List<Dictionary<string, JsonNode>> vLinhas = oTabelas[vTabela.Groups[1].Value];
 
-            // As condições: COLUNA = @PARAM, COLUNA = 'literal' (fora de CASE) e os argumentos @X da função
+            // As condições: COLUNA = @PARAM, COLUNA = 'literal' (fora de CASE e de OR) da tabela e os argumentos @X da função
             string vSemCase = pSql, vAnterior;
             do
             {
                 vAnterior = vSemCase;
                 vSemCase = Regex.Replace(vSemCase, @"\bCASE\b(?:(?!\bCASE\b).)*?\bEND\b", " ", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             } while (vSemCase != vAnterior);
-            List<(string Coluna, string Valor)> vCondicoes = Regex.Matches(vSemCase, @"\b(\w+)\s*=\s*(@\w+|'[^']*')")
-                .Select(m => (m.Groups[1].Value, m.Groups[2].Value.StartsWith("@") ? pParametros.GetValueOrDefault(m.Groups[2].Value) : m.Groups[2].Value.Trim('\'')))
+            List<(string Coluna, string Valor)> vCondicoes = Regex.Matches(vSemCase, @"(?<![\w.]|\bOR\s+)(?:(\w+)\.)?(\w+)\s*=\s*(@\w+|'[^']*')(?!\s*OR\b)", RegexOptions.IgnoreCase)
+                .Where(m => !m.Groups[1].Success || m.Groups[1].Value.Equals(vTabela.Groups[1].Value, StringComparison.OrdinalIgnoreCase) || m.Groups[1].Value.Equals(vTabela.Groups[3].Value, StringComparison.OrdinalIgnoreCase))
+                .Select(m => (m.Groups[2].Value, m.Groups[3].Value.StartsWith("@") ? pParametros.GetValueOrDefault(m.Groups[3].Value) : m.Groups[3].Value.Trim('\'')))
                 .Concat(vTabela.Groups[2].Value.Split(',').Select(a => a.Trim()).Where(a => a.StartsWith("@"))
                     .Select(a => (a[1..], pParametros.GetValueOrDefault(a))))
                 .ToList();
 
             List<string> vTodas = vLinhas.SelectMany(l => l.Keys).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            vCondicoes.RemoveAll(c => !vTodas.Contains(c.Coluna, StringComparer.OrdinalIgnoreCase));
             List<Dictionary<string, JsonNode>> vResultado = vLinhas.Where(l => vCondicoes.All(c => Igual(l.GetValueOrDefault(c.Coluna), c.Valor))).ToList();
 
             // As colunas: as da tabela que a instrução cita, na ordem em que aparecem
             List<(string, byte, byte)> vColunas = vTodas
                 .Select(c => (Nome: c, Posicao: Regex.Match(pSql, @"(?<![\w@])" + Regex.Escape(c) + @"(?!\w)", RegexOptions.IgnoreCase)))
                 .Where(c => c.Posicao.Success).OrderBy(c => c.Posicao.Index)
-                .Select(c => Tipo(c.Nome, vLinhas)).ToList();
+                .Select(c => Tipo(c.Nome, vLinhas, Regex.IsMatch(pSql, @"\b[LR]TRIM\(\s*(?:\w+\.)?" + Regex.Escape(c.Nome) + @"\s*\)", RegexOptions.IgnoreCase))).ToList();
             return (vColunas, vResultado);
         }
 
@@ -248,9 +251,10 @@ namespace Beltaro.NFe.MIDe.Stubs
             }
         }
 
-        /// <summary> Tipo da coluna pelo primeiro valor não nulo: texto nvarchar, número decimal, true/false bit. </summary>
-        private static (string, byte, byte) Tipo(string pColuna, List<Dictionary<string, JsonNode>> pLinhas)
+        /// <summary> Tipo da coluna pelo primeiro valor não nulo: texto nvarchar, número decimal, true/false bit; sob RTRIM/LTRIM, nvarchar. </summary>
+        private static (string, byte, byte) Tipo(string pColuna, List<Dictionary<string, JsonNode>> pLinhas, bool bTexto)
         {
+            if (bTexto) return (pColuna, (byte)0xE7, (byte)0);
             List<JsonNode> vValores = pLinhas.Select(l => l.GetValueOrDefault(pColuna)).Where(v => v != null).ToList();
             JsonValueKind vTipo = vValores.Count > 0 ? vValores[0].GetValueKind() : JsonValueKind.String;
             if (vTipo == JsonValueKind.Number)
@@ -278,7 +282,13 @@ namespace Beltaro.NFe.MIDe.Stubs
                     if (c.Tipo == 0xE7)
                     {
                         if (v == null) { w.Write((ushort)0xFFFF); continue; }
-                        byte[] vTexto = Encoding.Unicode.GetBytes(v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : v.ToJsonString());
+                        byte[] vTexto = Encoding.Unicode.GetBytes(v.GetValueKind() switch
+                        {
+                            JsonValueKind.String => v.GetValue<string>(),
+                            JsonValueKind.True => "1",
+                            JsonValueKind.False => "0",
+                            _ => v.ToJsonString()
+                        });
                         w.Write((ushort)vTexto.Length); w.Write(vTexto);
                     }
                     else if (v == null) w.Write((byte)0);
