@@ -189,7 +189,9 @@ namespace Beltaro.NFe.MIDe.Tests
             MIDe oMIDe = Ambiente.NovoMIDe();
             oMIDe.ObjParametros.AddServicos("http://127.0.0.1:1", true);
             oMIDe.ObjParametros.AddConsulta(Chave91, "", "", "");
-            Assert.Contains("Erro na comunicação com o Web Service http://127.0.0.1:1/NFe/Consulta/", oMIDe.Consultar().MensagemErro);
+            Assert.StartsWith("Modulo:[Enviar (1.0.0.0)], Erro na comunicação com o Web Service http://127.0.0.1:1/NFe/Consulta/", oMIDe.Consultar().MensagemErro);
+            oMIDe.ObjParametros.AddManifestoConsulta(Emitente);
+            Assert.StartsWith("Modulo:[Enviar (1.0.0.0)], Erro na comunicação com o Web Service http://127.0.0.1:1/NFe/GetChaves_Manifestacao/", oMIDe.ManifestoConsulta().MensagemErro);
 
             // No modo nuvem a consulta de cadastro não tem caminho (CarregarPadrao): o serviço responde 404
             MIDe oNuvem = Ambiente.NovoMIDe(bClient: false);

@@ -127,7 +127,7 @@ namespace Beltaro.NFe.MIDe.Controller
 
                 try
                 {
-                    if (!String.IsNullOrEmpty(oRetorno.NFe))
+                    if (oRetorno != null && !String.IsNullOrEmpty(oRetorno.NFe))
                     {
                         try
                         {
@@ -237,8 +237,8 @@ namespace Beltaro.NFe.MIDe.Controller
                 }
                 catch (Exception)
                 {
-                    // Only exceptions from reading oRetorno.NFe reach this catch. All parsing
-                    // errors are caught further in, so those do not propagate.
+                    // A null reply (already reported in Retorno and Erro) skips the parsing,
+                    // and all parsing errors are caught further in, so nothing reaches here.
                     throw;
                 }
             }
@@ -255,11 +255,12 @@ namespace Beltaro.NFe.MIDe.Controller
         {
             Boolean bRetorno = true;
             Erro = false;
-            // The credentials travel as query-string parameters of a GET request.
+            // The credentials travel as query-string parameters of a GET request, each one
+            // URL-encoded so that reserved characters reach the service as they are.
             String Autenticacao = oParametros.API_Autenticacao
-                                + "?applicationId=" + oParametros.ApplicationID
-                                + "&password=" + oParametros.Senha
-                                + "&username=" + oParametros.Usuario;
+                                + "?applicationId=" + Uri.EscapeDataString(oParametros.ApplicationID)
+                                + "&password=" + Uri.EscapeDataString(oParametros.Senha)
+                                + "&username=" + Uri.EscapeDataString(oParametros.Usuario);
             Http_Controller oHttp = new Http_Controller();
             try
             {
@@ -557,17 +558,17 @@ namespace Beltaro.NFe.MIDe.Controller
 
                     try
                     {
-                        if (xRetorno.Retorno_Compactado != null)
+                        if (xRetorno != null && xRetorno.Retorno_Compactado != null)
                         {
 
                             // obtem o xml descompactado em uma string.
                             var xxml = oUtil.Descompacta(xRetorno.Retorno_Compactado.ToString());
                             xRetorno.Retorno_Descompactado = xxml;
-                            // Each page is a JSON array. Its brackets are removed so the pages can
-                            // be joined with commas and wrapped once at the end. For example,
+                            // Each page is a JSON array. Its outer brackets are removed so the pages
+                            // can be joined with commas and wrapped once at the end. For example,
                             // pages "[a,b]" and "[c]" give "[a,b,c]".
-                            xRetorno.Retorno_Descompactado = xRetorno.Retorno_Descompactado.Replace("[", "");
-                            xRetorno.Retorno_Descompactado = xRetorno.Retorno_Descompactado.Replace("]", "");
+                            xRetorno.Retorno_Descompactado = xRetorno.Retorno_Descompactado.Trim();
+                            xRetorno.Retorno_Descompactado = xRetorno.Retorno_Descompactado.Substring(1, xRetorno.Retorno_Descompactado.Length - 2);
 
                             // The list is parsed from the unmodified text, before the brackets are
                             // removed.
