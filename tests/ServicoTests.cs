@@ -115,6 +115,7 @@ namespace Beltaro.NFe.MIDe.Tests
             Assert.True(r.PodeEmitirNFe);
             Assert.Equal("12345678909", (string)JsonNode.Parse(oMIDe.jsonRequest)["CPF"]);
             Assert.Null(JsonNode.Parse(oMIDe.jsonRequest)["IE"]);
+            Assert.Null(JsonNode.Parse(oMIDe.jsonRequest)["CNPJ"]);
         }
 
         [Fact]

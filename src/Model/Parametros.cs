@@ -225,17 +225,19 @@ namespace Beltaro.NFe.MIDe.Model
         public void AddConsultaCadastro(string pCNPJ, string pCNPJCPF_Consulta, string pIE, string pUF)
         {
             CNPJ = pCNPJ.Trim();
-            // Length is checked before trimming. More than 11 characters counts as a CNPJ (14
+            // Length is checked after trimming. More than 11 characters counts as a CNPJ (14
             // digits), otherwise as a CPF (11 digits). Only one of CNPJ_Consulta or CPF_Consulta
-            // is written; the other keeps any earlier value.
-            if (pCNPJCPF_Consulta.Length > 11)
+            // is written; the other is cleared, so an earlier lookup's document is not sent.
+            if (pCNPJCPF_Consulta.Trim().Length > 11)
             {
                 CNPJ_Consulta = pCNPJCPF_Consulta.Trim();
+                CPF_Consulta = null;
                 IE = pIE.Trim();
             }
             else
             {
                 CPF_Consulta = pCNPJCPF_Consulta.Trim();
+                CNPJ_Consulta = null;
                 // A state registration is only sent with a CNPJ lookup.
                 IE = null;
             }
