@@ -23,6 +23,7 @@ namespace Beltaro.NFe.MIDe.Repository
             {
                 conexao = new SqlConnection(ConnectionString);
                 conexao.Open();
+                bErro = false;
             }
             catch(Exception ex)
             {
