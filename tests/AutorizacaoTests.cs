@@ -32,6 +32,23 @@ namespace Beltaro.NFe.MIDe.Tests
             Assert.Equal(300.00m, (decimal)n["DadosFat"]["vOrig"]);
             Assert.Equal(new[] { "001:2027-01-09", "002:2027-02-08" }, n["DupList"].AsArray().Select(d => $"{d["nDup"]}:{d["dVenc"]}"));
             Assert.Equal("12345678000195", (string)n["autXMLList"][0]["CNPJ"]);
+
+            // Nota de serviço (ISS) com entrega em Niterói, que referencia uma NF-e pela chave e depois
+            // uma NF em papel, num ERP cujos parâmetros DATA_VALIDADE_CFOP_EXPE e VALIDA_CFOP_EXPE estão NULL
+            JsonNode vErp = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "erp.json")));
+            vErp["PARAMETROS"][0]["VALOR_ATUAL"] = null;
+            vErp["PARAMETROS"][1]["VALOR_ATUAL"] = null;
+            string vArquivo = Path.GetTempFileName();
+            File.WriteAllText(vArquivo, vErp.ToJsonString());
+            ServidorSql oSqlNulo = new ServidorSql(vArquivo);
+            oSqlNulo.Iniciar(0);
+            MIDe oServicoNota = Ambiente.NovoMIDe(oServico: oServico, pConexao: $"Data Source=127.0.0.1,{oSqlNulo.Porta};Initial Catalog=ERP;User ID=erp;Password=erp");
+            oServicoNota.ObjParametros.AddAutorizacao("LOJA CENTRO", "103", "1");
+            Assert.Null(oServicoNota.Autorizacao().MensagemErro);
+            n = oServico.NotasRecebidas.Last();
+            Assert.Equal(("14.09", "1", 3303302), ((string)n["ItemNFCeList"][0]["CListServ"], (string)n["ItemNFCeList"][0]["indISS_ISSQN"], (int)n["ItemNFCeList"][0]["cMunFG"]));
+            JsonNode vRef = n["NFrefList"].AsArray().Single();
+            Assert.Equal(("35261211222333000181550010000000901102030404", "01", 4512L), ((string)vRef["refNFe"], (string)vRef["refNFList"][0]["mod"], (long)vRef["refNFList"][0]["nNF"]));
         }
 
         [Fact]

@@ -44,6 +44,7 @@ namespace Beltaro.NFe.MIDe.Repository
                                  ,COFINS_BASE
                                  ,CST_COFINS
                                  ,CST_IPI
+                                 ,CST_ISS
                                  ,CST_PIS
                                  ,DBO.FX_REPLACE_CARACTER_ESPECIAL_NFE(DEFAULT, NFE_ITENS.DESCRICAO_ITEM) AS 'DESCRICAO_ITEM'
                                  ,DICMS_BASE
@@ -1154,7 +1155,7 @@ namespace Beltaro.NFe.MIDe.Repository
                                             }
                                             else
                                             {
-                                                oItem.cMunFG = oNota.xMunEntrega != oNota.xMunEntrega ? oNota.cMunEntrega : oNota.cMun;
+                                                oItem.cMunFG = oNota.xMunEntrega != oNota.xMun ? oNota.cMunEntrega : oNota.cMun;
                                             }
 
                                             oItem.CListServ = dr["COD_SERVICO"].ToString();
@@ -1194,7 +1195,7 @@ namespace Beltaro.NFe.MIDe.Repository
                                             }
                                             else
                                             {
-                                                oItem.cMunFG = oNota.xMunEntrega != oNota.xMunEntrega ? oNota.cMunEntrega : oNota.cMun;
+                                                oItem.cMunFG = oNota.xMunEntrega != oNota.xMun ? oNota.cMunEntrega : oNota.cMun;
                                             }
 
                                             oItem.CListServ = dr["COD_SERVICO"].ToString();

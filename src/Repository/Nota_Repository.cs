@@ -1,6 +1,7 @@
 using Beltaro.NFe.MIDe.Model;
 using Beltaro.NFe.MIDe.Model.Request;
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.Reflection;
@@ -1027,12 +1028,13 @@ namespace Beltaro.NFe.MIDe.Repository
                                         Funcoes.TratarInt( dr["serie"].ToString()),
                                         Convert.ToInt64("0" + dr["nNF"].ToString())
                                         ); 
+                                    if (oNFRef.refNFList == null) oNFRef.refNFList = new List<Nota_Referencia_NF>();
                                     oNFRef.refNFList.Add(rf);
                                 }
-                                else
+                                else if (oNFRef.refNFList != null && oNFRef.refNFList.Count == 0)
                                 {
-                                    // A row without a positive nNF sets refNFList to null, and a
-                                    // later row that tries Add on it throws into the catch.
+                                    // A row without a positive nNF sets an empty refNFList to
+                                    // null, so none is sent; a later row with nNF starts it again.
                                     oNFRef.refNFList = null;
                                 }
 
@@ -1112,12 +1114,13 @@ namespace Beltaro.NFe.MIDe.Repository
                                         Funcoes.TratarInt(dr["serie"].ToString()),
                                         Convert.ToInt64("0" + dr["nNF"].ToString())
                                         );
+                                    if (oNFRef.refNFList == null) oNFRef.refNFList = new List<Nota_Referencia_NF>();
                                     oNFRef.refNFList.Add(rf);
                                 }
-                                else
+                                else if (oNFRef.refNFList != null && oNFRef.refNFList.Count == 0)
                                 {
-                                    // As with the exit query, a null refNFList here makes any
-                                    // later Add throw.
+                                    // As with the exit query, only an empty refNFList is set to
+                                    // null.
                                     oNFRef.refNFList = null;
                                 }
 
@@ -1947,9 +1950,9 @@ namespace Beltaro.NFe.MIDe.Repository
                     cnn.Open();
                     SqlCommand cmd = new SqlCommand(query, cnn);
                     cmd.CommandTimeout = 0;
-                    // The cast requires VALOR_ATUAL to be text; with no value the date falls back
+                    // No row or a NULL VALOR_ATUAL gives an empty string, and the date falls back
                     // to today.
-                    string dtValorAtualDataValidade = (string)cmd.ExecuteScalar();
+                    string dtValorAtualDataValidade = Convert.ToString(cmd.ExecuteScalar());
 
                     if (string.IsNullOrEmpty(dtValorAtualDataValidade))
                     {
@@ -2000,7 +2003,7 @@ namespace Beltaro.NFe.MIDe.Repository
                     cnn.Open();
                     SqlCommand cmd = new SqlCommand(query, cnn);
                     cmd.CommandTimeout = 0;
-                    oNotaParametros.Valida_CFOP_EXPE = (string)cmd.ExecuteScalar();
+                    oNotaParametros.Valida_CFOP_EXPE = Convert.ToString(cmd.ExecuteScalar());
 
 
                 }
