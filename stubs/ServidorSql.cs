@@ -9,7 +9,8 @@
 //    qualified by the table's name or alias (CASE expressions and OR are not conditions, another
 //    alias's do not filter it) and a table function's arguments FN(@A, @B) against the columns A and
 //    B; a table's columns are all those its rows hold, a row without one holds NULL, which no
-//    condition meets;
+//    condition meets; an ORDER BY that ends the statement sorts them by its columns (NULL first,
+//    DESC reverses), else they keep the file's order;
 //  - the columns: the table's columns whose names appear in the statement, in order of first
 //    appearance, so reading a column the statement does not produce fails as on the server.
 // A JSON string goes back as nvarchar, a number as decimal with its own scale, true/false as bit; a
@@ -229,12 +230,29 @@ namespace Beltaro.NFe.MIDe.Stubs
             List<string> vTodas = vLinhas.SelectMany(l => l.Keys).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             List<Dictionary<string, JsonNode>> vResultado = vLinhas.Where(l => vCondicoes.All(c => Igual(l.GetValueOrDefault(c.Coluna), c.Valor))).ToList();
 
+            // ORDER BY no fim da instrução: ordena pelas colunas citadas, NULL primeiro; DESC inverte
+            Match vOrdem = Regex.Match(pSql, @"\bORDER\s+BY\s+((?:\w+\.)?\w+(?:\s+(?:ASC|DESC))?(?:\s*,\s*(?:\w+\.)?\w+(?:\s+(?:ASC|DESC))?)*)\s*$", RegexOptions.IgnoreCase);
+            foreach (string vTermo in vOrdem.Success ? vOrdem.Groups[1].Value.Split(',').Reverse() : Enumerable.Empty<string>())
+            {
+                string[] vPartes = vTermo.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                string vColuna = vPartes[0].Split('.').Last();
+                int vSentido = vPartes.Length > 1 && vPartes[1].Equals("DESC", StringComparison.OrdinalIgnoreCase) ? -1 : 1;
+                vResultado = vResultado.OrderBy(l => l.GetValueOrDefault(vColuna), Comparer<JsonNode>.Create((a, b) => vSentido * Comparar(a, b))).ToList();
+            }
+
             // As colunas: as da tabela que a instrução cita, na ordem em que aparecem
             List<(string, byte, byte)> vColunas = vTodas
                 .Select(c => (Nome: c, Posicao: Regex.Match(pSql, @"(?<![\w@])" + Regex.Escape(c) + @"(?!\w)", RegexOptions.IgnoreCase)))
                 .Where(c => c.Posicao.Success).OrderBy(c => c.Posicao.Index)
                 .Select(c => Tipo(c.Nome, vLinhas, Regex.IsMatch(pSql, @"\b[LR]TRIM\(\s*(?:\w+\.)?" + Regex.Escape(c.Nome) + @"\s*\)", RegexOptions.IgnoreCase))).ToList();
             return (vColunas, vResultado);
+        }
+
+        private static int Comparar(JsonNode a, JsonNode b)
+        {
+            if (a == null || b == null) return (a == null ? 0 : 1) - (b == null ? 0 : 1);
+            if (a.GetValueKind() == JsonValueKind.Number && b.GetValueKind() == JsonValueKind.Number) return a.GetValue<decimal>().CompareTo(b.GetValue<decimal>());
+            return string.CompareOrdinal(a.ToString(), b.ToString());
         }
 
         private static bool Igual(JsonNode pValor, string pCondicao)

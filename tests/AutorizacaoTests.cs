@@ -90,6 +90,7 @@ namespace Beltaro.NFe.MIDe.Tests
         [Fact]
         public void CartaCorrecao_envia_o_texto_do_banco_e_devolve_o_evento()
         {
+            // A nota 95 tem duas cartas no banco: vai a mais recente, a primeira do arquivo
             MIDe oMIDe = Ambiente.NovoMIDe(oServico: Ambiente.NovoServico());
             oMIDe.ObjParametros.AddCartaCorrecao("35261211222333000181550010000000951135724681");
             GlobalResponse r = oMIDe.CartaCorrecao();

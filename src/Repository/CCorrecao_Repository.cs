@@ -26,8 +26,8 @@ namespace Beltaro.NFe.MIDe.Repository
         public bool CartaCorrecao()
         {
                                 
-                 // Each group by event and send date yields one row. Rows are read in turn and
-                 // each one overwrites the previous, so the last row read wins.
+                 // Each group by event and send date yields one row. Rows are read in send-date
+                 // order and each one overwrites the previous, so the latest letter wins.
                  query = @"Select FORMAT(DATA_ENVIO,'yyyy-MM-ddTHH:mm:00zzz') AS 'DtOcorrencia' 
                              ,DBO.FX_REPLACE_CARACTER_ESPECIAL_NFE(0, RTrim(DBO.FX_LF_IRREGULARIDADE(CTB_CARTA_CORRECAO.EMPRESA, CTB_CARTA_CORRECAO.LANCAMENTO,IsNull(W_CTB_CARTA_CORRECAO.NOTA_FISCAL, W_CTB_CARTA_CORRECAO_ORIGEM.NOTA_FISCAL),IsNull(W_CTB_CARTA_CORRECAO.SERIE_NF, W_CTB_CARTA_CORRECAO_ORIGEM.SERIE_NF) , IsNull(IsNull(W_CTB_CARTA_CORRECAO.NOME_CLIFOR, W_CTB_CARTA_CORRECAO_ORIGEM.NOME_CLIFOR), CTB_CARTA_CORRECAO.CODIGO_CONSUMIDOR_ORIGEM),IsNull(W_CTB_CARTA_CORRECAO.MATRIZ_FISCAL, IsNull(W_CTB_CARTA_CORRECAO_ORIGEM.MATRIZ_FISCAL, W_CTB_CARTA_CORRECAO_CONSUMIDOR.MATRIZ_FISCAL))))) AS 'Motivo'
                         From CTB_CARTA_CORRECAO  (Nolock)
@@ -53,7 +53,8 @@ namespace Beltaro.NFe.MIDe.Repository
                       Where  W_CTB_CARTA_CORRECAO.CHAVE_NFE = @ChaveNFe 
                    Group by  ID_EVENTO_CCE
                             ,DATA_ENVIO
-                            ,DBO.FX_REPLACE_CARACTER_ESPECIAL_NFE(0, RTrim(DBO.FX_LF_IRREGULARIDADE(CTB_CARTA_CORRECAO.EMPRESA, CTB_CARTA_CORRECAO.LANCAMENTO,IsNull(W_CTB_CARTA_CORRECAO.NOTA_FISCAL, W_CTB_CARTA_CORRECAO_ORIGEM.NOTA_FISCAL),IsNull(W_CTB_CARTA_CORRECAO.SERIE_NF, W_CTB_CARTA_CORRECAO_ORIGEM.SERIE_NF),IsNull(IsNull(W_CTB_CARTA_CORRECAO.NOME_CLIFOR, W_CTB_CARTA_CORRECAO_ORIGEM.NOME_CLIFOR), CTB_CARTA_CORRECAO.CODIGO_CONSUMIDOR_ORIGEM),IsNull(W_CTB_CARTA_CORRECAO.MATRIZ_FISCAL, IsNull(W_CTB_CARTA_CORRECAO_ORIGEM.MATRIZ_FISCAL, W_CTB_CARTA_CORRECAO_CONSUMIDOR.MATRIZ_FISCAL)))))";
+                            ,DBO.FX_REPLACE_CARACTER_ESPECIAL_NFE(0, RTrim(DBO.FX_LF_IRREGULARIDADE(CTB_CARTA_CORRECAO.EMPRESA, CTB_CARTA_CORRECAO.LANCAMENTO,IsNull(W_CTB_CARTA_CORRECAO.NOTA_FISCAL, W_CTB_CARTA_CORRECAO_ORIGEM.NOTA_FISCAL),IsNull(W_CTB_CARTA_CORRECAO.SERIE_NF, W_CTB_CARTA_CORRECAO_ORIGEM.SERIE_NF),IsNull(IsNull(W_CTB_CARTA_CORRECAO.NOME_CLIFOR, W_CTB_CARTA_CORRECAO_ORIGEM.NOME_CLIFOR), CTB_CARTA_CORRECAO.CODIGO_CONSUMIDOR_ORIGEM),IsNull(W_CTB_CARTA_CORRECAO.MATRIZ_FISCAL, IsNull(W_CTB_CARTA_CORRECAO_ORIGEM.MATRIZ_FISCAL, W_CTB_CARTA_CORRECAO_CONSUMIDOR.MATRIZ_FISCAL)))))
+                   Order by  DATA_ENVIO, ID_EVENTO_CCE";
 
             // Removes line breaks and tabs so the single-line SQL keeps its token separation; this
             // depends on the spaces left at line ends and beginnings.
