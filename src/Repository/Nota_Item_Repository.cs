@@ -418,7 +418,7 @@ namespace Beltaro.NFe.MIDe.Repository
                                         // every FECP base, rate and value, own and ST, is zero.
                                         // When any of them is non-zero, infAdProd stays unset even
                                         // if INFORMACAO_ADICIONAL_PROD has text.
-                                        if (Funcoes.TratarValor(dr["FECP_BASE"].ToString()) == 0 && Funcoes.TratarValor(dr["FECP_ALIQUOTA"].ToString()) == 0 && Funcoes.TratarValor(dr["FECP_VALOR"].ToString()) >= 0 && Funcoes.TratarValor(dr["FECP_BASE"].ToString()) == 0 && ((Funcoes.TratarValor(dr["FECP_ST_BASE"].ToString()) + Funcoes.TratarValor(dr["FECP_STR_BASE"].ToString()) == 0)) &&
+                                        if (Funcoes.TratarValor(dr["FECP_BASE"].ToString()) == 0 && Funcoes.TratarValor(dr["FECP_ALIQUOTA"].ToString()) == 0 && Funcoes.TratarValor(dr["FECP_VALOR"].ToString()) == 0 && Funcoes.TratarValor(dr["FECP_BASE"].ToString()) == 0 && ((Funcoes.TratarValor(dr["FECP_ST_BASE"].ToString()) + Funcoes.TratarValor(dr["FECP_STR_BASE"].ToString()) == 0)) &&
                                         ((Funcoes.TratarValor(dr["FECP_ST_ALIQUOTA"].ToString()) + Funcoes.TratarValor(dr["FECP_STR_ALIQUOTA"].ToString()) == 0)) && ((Funcoes.TratarValor(dr["FECP_ST_VALOR"].ToString()) + Funcoes.TratarValor(dr["FECP_STR_VALOR"].ToString()) == 0)))
                                         {
                                             // Não há cobrança do Adicional de Aliquotas para o produto comercializado

@@ -1599,7 +1599,7 @@ namespace Beltaro.NFe.MIDe.Repository
                                       ,Case WHEN W_INFORMACAO_PAGAMENTO.TIPO_NOTA = 'O' 
 			                           Then 0  
 				                       Else (CONVERT(NUMERIC(15,2),RTRIM(W_INFORMACAO_PAGAMENTO.VALOR)) 
-                                           + CONVERT(NUMERIC(15,2),RTRIM(W_INFORMACAO_PAGAMENTO.TROCO))
+                                           + CONVERT(NUMERIC(15,2),RTRIM(ISNULL(W_INFORMACAO_PAGAMENTO.TROCO, 0)))
                                            + CONVERT(NUMERIC(15,2),RTRIM(b.valor))
                                             )  
                                        End                                                        AS   'vPag'
